@@ -118,6 +118,9 @@ namespace ALREVIK {
                 // region mask written in Begin, and sprites never change it.
                 device.SetRenderState(RenderStates.ZEnable, true);
                 device.SetRenderState(RenderStates.ZBufferWriteEnable, false);
+                // EQUAL passes only where the mask is 0, inside the Regions; this matches
+                // reversed_regions starting false.
+                device.SetRenderState(RenderStates.ZBufferFunction, 3);
 
                 sprite = new Sprite(device);
             } catch (Microsoft.DirectX.DirectXException) {

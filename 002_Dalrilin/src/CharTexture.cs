@@ -62,7 +62,7 @@ namespace Dalrilin {
 
 			CharTexture t = new CharTexture(g, charRect.Width, charRect.Height);
 			int pitch = 0;
-			int[] buffer = t.Lock(ref pitch);
+			int[] buffer = t.Lock(out pitch);
 
 			System.Drawing.Imaging.BitmapData data = image.LockBits(t.Rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 			byte* pScan0 = (byte*)data.Scan0;
@@ -132,7 +132,7 @@ namespace Dalrilin {
 
 			CharTexture t = new CharTexture(g, charRect.Width, charRect.Height);
 			int pitch = 0;
-			int[] buffer = t.Lock(ref pitch);
+			int[] buffer = t.Lock(out pitch);
 
 			System.Drawing.Imaging.BitmapData data = image.LockBits(t.Rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 			byte* pScan0 = (byte*)data.Scan0;

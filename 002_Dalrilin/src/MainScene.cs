@@ -6,6 +6,7 @@ using System.Text;
 using System.Windows.Forms;
 using ALREVIK;
 using Graphics = ALREVIK.Graphics;
+using Font = System.Drawing.Font;
 
 namespace Dalrilin {
 	/// <summary>
@@ -1056,9 +1057,9 @@ namespace Dalrilin {
 					// The next command runs only once the main text is Ready and every layer has
 					// finished its effect; the goto skips execution for this frame if any layer is
 					// still busy.
-					if(maintext.State == TextBox.States.Ready) {
+					if(maintext.State == ControlState.Stop) {
 						foreach(var i in layers) {
-							if(i.State != ImageBox.States.Done)
+							if(i.State != ControlState.Stop)
 								goto ctn;
 						}
 						this.ExecuteScript();
@@ -1071,7 +1072,7 @@ namespace Dalrilin {
 				long pos;
 				// Priority is a map click first, then back, left, right; the first one set decides
 				// the seek target.
-				if(this.searchmap.State == ClickableMapBox.States.Done) {
+				if(this.searchmap.State == ControlState.Stop) {
 					pos = this.searchmap.Destination;
 				} else if(backbutton_clicked) {
 					pos = this.searchmap.Map.Back;
@@ -1107,7 +1108,7 @@ namespace Dalrilin {
 				Game.Switch(new EndScene());
 				break;
 			case State.Exit:
-				Game.End();
+				Game.Exit();
 				break;
 			}
 		}

@@ -76,21 +76,21 @@ namespace Dalrilin {
 					cem.Update(input, elapsed);
 					// Each intro step waits for the background to finish its effect (state None)
 					// before starting the next. Display(null) fades the splash out to nothing.
-					if (this.background.State == ImageBoxState.None) {
+					if (this.background.State == ControlState.Stop) {
 						this.background.Display(null, 0, 0, ImageBoxEffect.Fade);
 						state = State.SplashOut;
 					}
 				} break;
 				case State.SplashOut: {
 					cem.Update(input, elapsed);
-					if (this.background.State == ImageBoxState.None) {
+					if (this.background.State == ControlState.Stop) {
 						this.background.Display(t_sky, 0, 0, ImageBoxEffect.Fade);
 						state = State.TitleIn;
 					}
 				} break;
 				case State.TitleIn: {
 					cem.Update(input, elapsed);
-					if (this.background.State == ImageBoxState.None) {
+					if (this.background.State == ControlState.Stop) {
 						this.b_start.Enabled = true;
 						this.title.Display(this.t_title, TITLE_LEFT, TITLE_TOP, ImageBoxEffect.None);
 						state = State.Title;

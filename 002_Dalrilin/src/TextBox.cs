@@ -5,6 +5,7 @@ using System.Text;
 using System.Windows.Forms;
 using ALREVIK;
 using Graphics = ALREVIK.Graphics;
+using Font = System.Drawing.Font;
 
 namespace Dalrilin {
     public class TextBox : Control, IDisposable {
