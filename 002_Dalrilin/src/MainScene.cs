@@ -1069,6 +1069,8 @@ namespace Dalrilin {
 				break;
 			case State.Search:
 				cem.Update(input, elapsed);
+				// The marker's pulse follows this count of updates.
+				++marker_counter;
 				long pos;
 				// Priority is a map click first, then back, left, right; the first one set decides
 				// the seek target.
