@@ -122,6 +122,7 @@ namespace Tests {
                 .Op(Op.Subv).U16(12).U16(11).Op(Op.Divv).U16(12).U16(11)
                 .Set(13, 7).Op(Op.Addl).U16(13).I32(3).Op(Op.Mull).U16(13).I32(4)
                 .Op(Op.Subl).U16(13).I32(5).Op(Op.Divl).U16(13).I32(2)
+                .Set(14, 17).Op(Op.Modv).U16(14).U16(11).Set(15, 17).Op(Op.Modl).U16(15).I32(4)
                 .Op(Op.Ifle).U16(10).I32(17).Target("1").Set(20, 1)
                 .Label("1").Op(Op.Ifle).U16(10).I32(16).Target("bad").Op(Op.Ifln).U16(10).I32(16).Target("2").Set(20, 2)
                 .Label("2").Op(Op.Ifln).U16(10).I32(17).Target("bad").Op(Op.Ifll).U16(11).I32(6).Target("3").Set(20, 3)
@@ -133,6 +134,8 @@ namespace Tests {
                 p.Play(20, p.NewGame, () => p.In<EndScene>() && p.Press(Keys.Escape));
                 Assert.Equal(21, p.Var(12));
                 Assert.Equal(17, p.Var(13));
+                Assert.Equal(2, p.Var(14));
+                Assert.Equal(1, p.Var(15));
                 Assert.Equal(0, p.Var(20));
                 Assert.Equal(1, p.Var(21));
             }
@@ -205,6 +208,44 @@ namespace Tests {
                     () => p.In<EndScene>() && p.Press(Keys.Escape));
                 Assert.Equal(0, p.Var(20));
                 Assert.Equal(1, p.Var(22));
+            }
+        }
+
+        [Fact]
+        public void G10_AGameQuitAfterAMarkContinuesFromItWithL() {
+            Color red = Color.FromArgb(255, 0, 0), green = Color.FromArgb(0, 255, 0), blue = Color.FromArgb(0, 0, 255);
+            string save = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "savedata.bin");
+            File.Delete(save);
+            string script = new Script(new[] { red, green }, new[] { blue })
+                .Set(1, 5).Op(Op.Addl).U16(2).I32(1).Op(Op.Geti).U16(1).Op(Op.Geti).U16(2).Op(Op.Deli).U16(2)
+                .Op(Op.Setp).U16(1).I32(10).I32(10).B(3).B((byte)ImageBoxEffect.None)
+                .Op(Op.Mark).Set(1, 6).Op(Op.Addt).S("AFTER").Op(Op.End).Save();
+            try {
+                using (var p = new Player(script)) {
+                    p.Play(20, p.NewGame, () => p.Var(1) == 6 && p.Press(Keys.Escape));
+                }
+                Assert.True(File.Exists(save));
+                using (var p = new Player(script)) {
+                    p.Play(20,
+                        () => p.In<StartScene>() && p.Press(Keys.Space, Keys.L),
+                        () => p.In<MainScene>() && p.Var(1) == 5 && p.Var(2) == 1,
+                        () => p.Var(1) == 6 && p.Pixel(20, 20) == blue && p.Pixel(100, 540) == red && p.Pixel(180, 540) != green,
+                        () => p.Lit(100, 440, 600, 60) > 0 && p.Press(Keys.Escape));
+                    Assert.Equal(1, p.Var(2));
+                }
+            } finally {
+                File.Delete(save);
+            }
+        }
+
+        [Fact]
+        public void LWithoutASavedGameKeepsTheTitle() {
+            File.Delete(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "savedata.bin"));
+            using (var p = new Player()) {
+                p.Play(20,
+                    () => p.In<StartScene>() && p.Press(Keys.Space, Keys.L),
+                    Player.Wait(2),
+                    () => p.In<StartScene>() && p.State == "Title" && Near(p.Pixel(400, 230), TITLE) && p.Press(Keys.Escape));
             }
         }
 

@@ -807,6 +807,7 @@ namespace Dalrilin {
 						return;
 					case Operation.Mark:
 						SaveData();
+						SaveToFile();
 						break;
 					case Operation.Jump:
 						script_reader.BaseStream.Seek(script_reader.ReadInt64(), SeekOrigin.Begin);
@@ -956,6 +957,10 @@ namespace Dalrilin {
 						dct_arg = script_reader.ReadUInt16();
 						Game.variables[dct_arg] = Game.GetVariable(dct_arg) / Game.GetVariable(script_reader.ReadUInt16());
 						break;
+					case Operation.Modv:
+						dct_arg = script_reader.ReadUInt16();
+						Game.variables[dct_arg] = Game.GetVariable(dct_arg) % Game.GetVariable(script_reader.ReadUInt16());
+						break;
 					case Operation.Movl:
 						dct_arg = script_reader.ReadUInt16();
 						Game.variables[dct_arg] = script_reader.ReadInt32();
@@ -975,6 +980,10 @@ namespace Dalrilin {
 					case Operation.Divl:
 						dct_arg = script_reader.ReadUInt16();
 						Game.variables[dct_arg] = Game.GetVariable(dct_arg) / script_reader.ReadInt32();
+						break;
+					case Operation.Modl:
+						dct_arg = script_reader.ReadUInt16();
+						Game.variables[dct_arg] = Game.GetVariable(dct_arg) % script_reader.ReadInt32();
 						break;
 					case Operation.Ifle:
 						dct_arg = script_reader.ReadUInt16();
@@ -1197,7 +1206,8 @@ namespace Dalrilin {
 				this.savedata_writer.Write(p.Y);
 			}
 			for(byte i = 0; i < ITEM_COUNT; ++i) {
-				var ii = this.itemlist[i].Item;
+				// A slot emptied by Deli keeps its Item, so only an enabled slot saves its id.
+				var ii = this.itemlist[i].Enabled ? this.itemlist[i].Item : null;
 				this.savedata_writer.Write(ii == null ? (ushort)0 : ii.Id);
 			}
 			// The position is taken just after the Mark opcode, so a resumed game continues with
@@ -1230,9 +1240,10 @@ namespace Dalrilin {
 		/// <summary>
 		/// ファイルからロードした情報でインスタンスを作成します。
 		/// </summary>
-		/// <returns>作成された<see cref="Dalrilin.MainScene"/>のインスタンス。</returns>
-		private static MainScene LoadFromFile() {
-			return LoadFromFile(new Uri(new Uri(Application.ExecutablePath), "savedata.bin").LocalPath);
+		/// <returns>作成された<see cref="Dalrilin.MainScene"/>のインスタンス。セーブがなければ<c>null</c>。</returns>
+		internal static MainScene LoadFromFile() {
+			var p = new Uri(new Uri(Application.ExecutablePath), "savedata.bin").LocalPath;
+			return File.Exists(p) ? LoadFromFile(p) : null;
 		}
 
 		/// <summary>

@@ -109,7 +109,13 @@ namespace Dalrilin {
 					Game.Exit();
 				} break;
 				case State.Load: {
-					
+					// Without a saved game the title stays as it is.
+					MainScene scene = MainScene.LoadFromFile();
+					if (scene != null) {
+						Game.Switch(scene);
+					} else {
+						state = State.Title;
+					}
 				} break;
 			}
 		}
