@@ -181,29 +181,18 @@ namespace Tests {
             TestGame.Run(game => {
                 var g = game.G;
                 var t = game.Solid(320, 240, RED);
+                Action draw = () => { g.Clear(BLACK); g.Begin(); g.DrawTexture(t, 0, 0); g.End(); g.Present(); };
                 g.Regions = new[] { new Rectangle(10, 10, 20, 20) };
-                g.Clear(BLACK);
-                g.Begin();
-                g.DrawTexture(t, 0, 0);
-                g.End();
-                g.Present();
+                draw();
                 Assert.Equal(RED, game.Pixel(15, 15));
                 Assert.Equal(BLACK, game.Pixel(50, 50));
                 g.ReversedRegions = true;
-                g.Clear(BLACK);
-                g.Begin();
-                g.DrawTexture(t, 0, 0);
-                g.End();
-                g.Present();
+                draw();
                 Assert.Equal(BLACK, game.Pixel(15, 15));
                 Assert.Equal(RED, game.Pixel(50, 50));
                 g.ReversedRegions = false;
                 g.Regions = null;
-                g.Clear(BLACK);
-                g.Begin();
-                g.DrawTexture(t, 0, 0);
-                g.End();
-                g.Present();
+                draw();
                 Assert.Equal(RED, game.Pixel(50, 50));
             });
         }

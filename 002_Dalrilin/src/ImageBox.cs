@@ -7,28 +7,8 @@ namespace Dalrilin {
 	/// <summary>
 	/// A picture with its id. Owns its texture, so disposing an Image disposes the texture too.
 	/// </summary>
-	class Image : IDisposable {
-		private ushort id;
-		private Texture texture;
-
-		private Image() {}
-
-		public Image(ushort id, Texture texture) {
-			this.id = id;
-			this.texture = texture;
-		}
-
-		public void Dispose() {
-			if(this.texture != null) this.texture.Dispose();
-		}
-
-		public ushort Id {
-			get { return this.id; }
-		}
-
-		public Texture Texture {
-			get { return this.texture; }
-		}
+	class Image : Item {
+		public Image(ushort id, Texture texture) : base(id, texture) {}
 	}
 
 	/// <summary>
