@@ -1063,7 +1063,7 @@ namespace Dalrilin {
 					--wait_count;
 					return;
 				} else {
-					// The next command runs only once the main text is Ready and every layer has
+					// The next command runs only once the main text is Stop and every layer has
 					// finished its effect; the goto skips execution for this frame if any layer is
 					// still busy.
 					if(maintext.State == ControlState.Stop) {

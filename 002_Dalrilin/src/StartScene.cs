@@ -74,7 +74,7 @@ namespace Dalrilin {
 			switch (state) {
 				case State.SplashIn: {
 					cem.Update(input, elapsed);
-					// Each intro step waits for the background to finish its effect (state None)
+					// Each intro step waits for the background to finish its effect (state Stop)
 					// before starting the next. Display(null) fades the splash out to nothing.
 					if (this.background.State == ControlState.Stop) {
 						this.background.Display(null, 0, 0, ImageBoxEffect.Fade);
