@@ -100,7 +100,6 @@ namespace Tests {
         int step;
         Stopwatch clock;
         double seconds;
-        public int Frames;
 
         public Player(string chapter = null) {
             chapter_file = chapter;
@@ -116,7 +115,6 @@ namespace Tests {
 
         protected override bool Update(Input i, long elapsed) {
             if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("step " + step + " not reached");
-            Frames++;
             if (step < steps.Length && steps[step]()) step++;
             return base.Update(i, elapsed);
         }

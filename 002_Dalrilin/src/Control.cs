@@ -73,13 +73,13 @@ namespace Dalrilin {
 		}
 
 		public void Update(Input i, long elapsed) {
-			foreach(Control c in this.controls.ToArray()) {
+			foreach(Control c in this.controls) {
 				if(c.Enabled) c.Update(i, elapsed);
 			}
 		}
 
 		public void Render(Graphics g, long elapsed) {
-			foreach(Control c in this.controls.ToArray()) {
+			foreach(Control c in this.controls) {
 				if(c.Enabled) c.Render(g, elapsed);
 			}
 		}
