@@ -1,6 +1,6 @@
 // Stand-in for Managed DirectX 1.1 AudioVideoPlayback, which is Windows-only and served by no
 // registry: only the members that ALREVIK calls. There is no sound device here, so nothing is
-// heard and a track never ends; opening a file that is not there fails.
+// heard and a play takes no time: it ends at once; opening a file that is not there fails.
 using System;
 using System.IO;
 
@@ -13,9 +13,9 @@ namespace Microsoft.DirectX.AudioVideoPlayback {
         }
 
         /// <summary>
-        /// Never raised: with no sound device, playback does not reach an end.
+        /// Raised by Play as soon as it has started: with no sound device, a play ends at once.
         /// </summary>
-        public event EventHandler Ending { add { } remove { } }
+        public event EventHandler Ending;
 
         public void Open(string fileName) {
             if (!File.Exists(fileName)) throw new FileNotFoundException("The file was not found.", fileName);
@@ -23,7 +23,10 @@ namespace Microsoft.DirectX.AudioVideoPlayback {
             CurrentPosition = 0;
         }
 
-        public void Play() { playing = true; }
+        public void Play() {
+            playing = true;
+            if (Ending != null) Ending(this, EventArgs.Empty);
+        }
 
         public void Stop() { playing = false; }
 

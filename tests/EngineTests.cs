@@ -259,6 +259,8 @@ namespace Tests {
                 Assert.ThrowsAny<Exception>(() => player.Open(path + ".missing"));
                 player.Open(path);
                 Assert.Equal(path, player.File);
+                player.Play(false);
+                Assert.False(player.Playing);
                 player.Play(true);
                 Assert.True(player.Playing);
                 player.Stop();

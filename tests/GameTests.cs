@@ -103,15 +103,23 @@ namespace Tests {
 
         [Fact]
         public void G5_MusicLoopsUntilStoppedAndSoundsPlay() {
-            string sound = Path.GetTempFileName();
-            string script = new Script().Op(Op.PlyM).S(sound).Op(Op.PlyS).S(sound).Op(Op.Addt).S("A")
-                .Op(Op.StpM).Op(Op.Addt).S("B").Op(Op.End).Save();
-            using (var p = new Player(script)) {
-                Func<ALREVIK.SoundPlayer> bgm = () => (ALREVIK.SoundPlayer)Player.Field(p.Scene, "bgm");
-                p.Play(20, p.NewGame,
-                    () => p.In<MainScene>() && bgm().Playing,
-                    () => ((ALREVIK.SoundPlayer[])Player.Field(p.Scene, "se"))[0].Playing && p.Press(Keys.Return, Keys.Return),
-                    () => !bgm().Playing && p.Press(Keys.Escape));
+            // 19 characters: were its length read as a command, it would be Clrp.
+            string music = Path.GetTempFileName(), sound = "sound/effect001.mp3";
+            Directory.CreateDirectory("sound");
+            File.WriteAllBytes(sound, new byte[0]);
+            var s = new Script().Op(Op.PlyM).S(music);
+            for (int i = 0; i < 6; i++) s.Op(Op.PlyS).S(sound);
+            string script = s.Set(1, 1).Op(Op.Addt).S("A").Op(Op.StpM).Op(Op.Addt).S("B").Op(Op.End).Save();
+            try {
+                using (var p = new Player(script)) {
+                    Func<ALREVIK.SoundPlayer> bgm = () => (ALREVIK.SoundPlayer)Player.Field(p.Scene, "bgm");
+                    Func<ALREVIK.SoundPlayer> se = () => ((ALREVIK.SoundPlayer[])Player.Field(p.Scene, "se"))[0];
+                    p.Play(20, p.NewGame,
+                        () => p.In<MainScene>() && p.Var(1) == 1 && bgm().Playing && se().File == sound && !se().Playing && p.Press(Keys.Return, Keys.Return),
+                        () => !bgm().Playing && p.Press(Keys.Escape));
+                }
+            } finally {
+                File.Delete(sound);
             }
         }
 
