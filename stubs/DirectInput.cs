@@ -1,6 +1,8 @@
 // Stand-in for Managed DirectX 1.1 DirectInput, which is Windows-only and served by no registry:
 // only the members that ALREVIK calls. A keyboard or mouse device attaches to the window whose
 // handle SetCooperativeLevel gets, and its state is what that window's key and mouse events say.
+// As with a foreground device, the window's deactivation unacquires it, and a read throws until
+// Acquire is called again.
 using System;
 using System.Drawing;
 using System.Windows.Forms;
@@ -10,6 +12,8 @@ namespace Microsoft.DirectX.DirectInput {
         public static readonly Guid Keyboard = Guid.NewGuid();
         public static readonly Guid Mouse = Guid.NewGuid();
     }
+
+    public class InputLostException : DirectXException { }
 
     [Flags]
     public enum CooperativeLevelFlags { Exclusive = 1, NonExclusive = 2, Foreground = 4, Background = 8 }
@@ -62,6 +66,7 @@ namespace Microsoft.DirectX.DirectInput {
         private byte[] buttons = new byte[8];
         private int dx, dy;
         private Point? last;
+        private bool acquired;
 
         public Device(Guid deviceGuid) {
             guid = deviceGuid;
@@ -69,6 +74,7 @@ namespace Microsoft.DirectX.DirectInput {
 
         public void SetCooperativeLevel(IntPtr hwnd, CooperativeLevelFlags flags) {
             window = Control.FromHandle(hwnd);
+            ((Form)window).Deactivate += OnDeactivate;
             if (guid == SystemGuid.Keyboard) {
                 window.KeyDown += OnKeyDown;
                 window.KeyUp += OnKeyUp;
@@ -78,6 +84,8 @@ namespace Microsoft.DirectX.DirectInput {
                 window.MouseMove += OnMouseMove;
             }
         }
+
+        private void OnDeactivate(object sender, EventArgs e) { acquired = false; }
 
         private void OnKeyDown(object sender, KeyEventArgs e) { SetKey(e.KeyCode, true); }
 
@@ -105,9 +113,10 @@ namespace Microsoft.DirectX.DirectInput {
             last = e.Location;
         }
 
-        public void Acquire() { }
+        public void Acquire() { acquired = true; }
 
         public KeyboardState GetCurrentKeyboardState() {
+            if (!acquired) throw new InputLostException();
             return new KeyboardState((bool[])keys.Clone());
         }
 
@@ -116,6 +125,7 @@ namespace Microsoft.DirectX.DirectInput {
         /// </summary>
         public MouseState CurrentMouseState {
             get {
+                if (!acquired) throw new InputLostException();
                 MouseState s = new MouseState(dx, dy, (byte[])buttons.Clone());
                 dx = dy = 0;
                 return s;
@@ -124,6 +134,7 @@ namespace Microsoft.DirectX.DirectInput {
 
         public void Dispose() {
             if (window == null) return;
+            ((Form)window).Deactivate -= OnDeactivate;
             window.KeyDown -= OnKeyDown;
             window.KeyUp -= OnKeyUp;
             window.MouseDown -= OnMouseDown;

@@ -209,6 +209,11 @@ namespace Tests {
                 Assert.Equal(1, game.Restored);
                 game.Windowed = true;
                 Assert.Equal(2, game.Restored);
+                var t = game.Solid(640, 480, RED);
+                game.G.Regions = new[] { new Rectangle(10, 10, 20, 20) };
+                game.G.Clear(BLACK); game.G.Begin(); game.G.DrawTexture(t, 0, 0); game.G.End(); game.G.Present();
+                Assert.Equal(RED, game.Pixel(15, 15));
+                Assert.Equal(BLACK, game.Pixel(50, 50));
                 Assert.Equal(FormBorderStyle.FixedSingle, game.Window.FormBorderStyle);
                 Assert.Equal(new Size(640, 480), game.Window.ClientSize);
                 Assert.Equal(game.ScreenRect, game.G.ClientRect);
@@ -227,6 +232,10 @@ namespace Tests {
                 Assert.True(keyboard[Key.Space]);
                 keyboard.Update();
                 Assert.False(keyboard[Key.Space]);
+                TestGame.Raise(game.Window, "OnDeactivate", EventArgs.Empty);
+                TestGame.Raise(game.Window, "OnKeyDown", new KeyEventArgs(Keys.Space));
+                keyboard.Update();
+                Assert.True(keyboard[Key.Space]);
             });
         }
 

@@ -109,13 +109,15 @@ namespace Tests {
             File.WriteAllBytes(sound, new byte[0]);
             var s = new Script().Op(Op.PlyM).S(music);
             for (int i = 0; i < 6; i++) s.Op(Op.PlyS).S(sound);
-            string script = s.Set(1, 1).Op(Op.Addt).S("A").Op(Op.StpM).Op(Op.Addt).S("B").Op(Op.End).Save();
+            string script = s.Set(1, 1).Op(Op.Addt).S("A").Op(Op.PlyS).S(sound).Op(Op.StpM).Op(Op.Addt).S("B").Op(Op.End).Save();
             try {
                 using (var p = new Player(script)) {
                     Func<ALREVIK.SoundPlayer> bgm = () => (ALREVIK.SoundPlayer)Player.Field(p.Scene, "bgm");
-                    Func<ALREVIK.SoundPlayer> se = () => ((ALREVIK.SoundPlayer[])Player.Field(p.Scene, "se"))[0];
+                    Func<ALREVIK.SoundPlayer[]> se = () => (ALREVIK.SoundPlayer[])Player.Field(p.Scene, "se");
                     p.Play(20, p.NewGame,
-                        () => p.In<MainScene>() && p.Var(1) == 1 && bgm().Playing && se().File == sound && !se().Playing && p.Press(Keys.Return, Keys.Return),
+                        () => p.In<MainScene>() && p.Var(1) == 1 && bgm().Playing && se()[0].File == sound && !se()[0].Playing,
+                        // With every effect player busy, the next PlyS is skipped and the script goes on.
+                        () => se().All(x => { x.Open(sound); x.Play(true); return true; }) && p.Press(Keys.Return, Keys.Return),
                         () => !bgm().Playing && p.Press(Keys.Escape));
                 }
             } finally {

@@ -72,15 +72,18 @@ namespace ALREVIK
             this.Init(this.g, this.i);
 
             long freq = (Stopwatch.IsHighResolution) ? Stopwatch.Frequency : 10000000;
-            // Timestamp in µs. With a frequency of 10,000,000, ticks / 10 = µs.
-            long now = Stopwatch.GetTimestamp() * 1000000 / freq;
+            // Timestamp in µs. With a frequency of 10,000,000, ticks / 10 = µs. Whole seconds and
+            // the rest are converted apart, so a large timestamp does not overflow.
+            long ts = Stopwatch.GetTimestamp();
+            long now = ts / freq * 1000000 + ts % freq * 1000000 / freq;
             long next = now;
             long last_u = now;
             long last_r = now;
 
             while (this.form.Created)
             {
-                now = Stopwatch.GetTimestamp() * 1000000 / freq;
+                ts = Stopwatch.GetTimestamp();
+                now = ts / freq * 1000000 + ts % freq * 1000000 / freq;
                 if (now > next)
                 {
                     // Gets the µs since the last step. Returning false closes the form and ends

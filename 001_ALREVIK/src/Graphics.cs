@@ -259,11 +259,15 @@ namespace ALREVIK {
 
         /// <summary>
         /// Release, then reset with the current pp, then Restore; the surfaces are invalid between
-        /// these steps.
+        /// these steps. A reset returns the render states to their defaults, so the depth states
+        /// that the region mask needs are set again.
         /// </summary>
         private void Reset() {
             Release();
             device.Reset(new PresentParameters[]{pp});
+            device.SetRenderState(RenderStates.ZEnable, true);
+            device.SetRenderState(RenderStates.ZBufferWriteEnable, false);
+            device.SetRenderState(RenderStates.ZBufferFunction, reversed_regions ? 6 : 3);
             Restore();
         }
 

@@ -80,8 +80,14 @@ namespace ALREVIK {
         /// </summary>
         public void Update() {
             // Must be called once per frame before reading keys; the indexer returns this
-            // snapshot, not the live state.
-            ks = device.GetCurrentKeyboardState();
+            // snapshot, not the live state. Acquires before every read, as the mouse does, since
+            // the device is lost whenever the window loses focus; while that fails, the previous
+            // snapshot stays.
+            try {
+                device.Acquire();
+                ks = device.GetCurrentKeyboardState();
+            } catch (Microsoft.DirectX.DirectXException) {
+            }
         }
 
         /// <summary>

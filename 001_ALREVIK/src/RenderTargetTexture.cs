@@ -39,7 +39,9 @@ namespace ALREVIK
             catch (Exception)
             {
                 // Any failure from either creation step is reported as this one exception,
-                // dropping the inner exception.
+                // dropping the inner exception; what was already created is released first.
+                if (this.surface != null) this.surface.Dispose();
+                if (this.texture != null) this.texture.Dispose();
                 throw new ApplicationException("テクスチャの作成に失敗しました。");
             }
         }

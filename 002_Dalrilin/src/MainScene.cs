@@ -865,9 +865,12 @@ namespace Dalrilin {
 						bgm.Stop();
 						break;
 					case Operation.PlyS:
+						// The file name is read first, so it is consumed even when all players
+						// are busy and the sound is skipped.
+						string se_file = script_reader.ReadString();
 						for(int i = 0; i < se.Length; ++i) {
 							if(!(se[i].Playing)) {
-								se[i].Open(script_reader.ReadString());
+								se[i].Open(se_file);
 								se[i].Play(false);
 								break;
 							}
