@@ -4,6 +4,16 @@ using System.Windows.Forms;
 using Microsoft.DirectX.Direct3D;
 
 namespace ALREVIK {
+    public delegate void GraphicsEvent();
+
+    /// <summary>
+    /// Lets a texture be bound as a drawing target together with its own depth buffer.
+    /// </summary>
+    public interface IRenderTarget {
+        Surface GetSurface();
+        Surface GetDepthStencil();
+    }
+
     /// <summary>
     /// グラフィックスデバイスを制御するクラスです。
     /// </summary>
