@@ -342,19 +342,19 @@ namespace Dalrilin {
 
 				this.script_reader = new BinaryReader(File.Open(this.script_file, FileMode.Open, FileAccess.Read, FileShare.Read), Game.Encoding);
 
-				int i1, i2, i3;
+				int item_count, image_count, map_count;
 				// Ids for items, images and maps start at 1, leaving 0 to mean "none" in the save
 				// format and in LoadData.
-				i1 = script_reader.ReadUInt16();
-				for(ushort i = 1; i <= i1; ++i) {
+				item_count = script_reader.ReadUInt16();
+				for(ushort i = 1; i <= item_count; ++i) {
 					items.Add(i, new Item(i, LoadEmbeddedImage(g, script_reader.ReadInt32())));
 				}
-				i2 = script_reader.ReadUInt16();
-				for(ushort i = 1; i <= i2; ++i) {
+				image_count = script_reader.ReadUInt16();
+				for(ushort i = 1; i <= image_count; ++i) {
 					images.Add(i, new Image(i, LoadEmbeddedImage(g, script_reader.ReadInt32())));
 				}
-				i3 = script_reader.ReadUInt16();
-				for(ushort i = 1; i <= i3; ++i) {
+				map_count = script_reader.ReadUInt16();
+				for(ushort i = 1; i <= map_count; ++i) {
 					int w = script_reader.ReadInt32(), h = script_reader.ReadInt32();
 					// A map holds w*h bytes, one value per pixel; branch numbers are 1-based
 					// because Value 0 means no clickable region.
@@ -748,9 +748,9 @@ namespace Dalrilin {
 		public void OnItemBoxRender(Control sender, Graphics g, long elapsed) {
 			// The item box texture holds two 64-wide frames side by side; the selected item uses
 			// the right-hand frame at x = 64.
-			Rectangle SrcRect = new Rectangle(((ItemBox)sender).Item == selected_item ? ITEM_WIDTH : 0, 0, ITEM_WIDTH, ITEM_HEIGHT);
+			Rectangle src_rect = new Rectangle(((ItemBox)sender).Item == selected_item ? ITEM_WIDTH : 0, 0, ITEM_WIDTH, ITEM_HEIGHT);
 			// The frame is drawn translucent with alpha 0x66.
-			g.DrawTexture(this.t_itembox, SrcRect, 0f, 0f, 1f, 0f, sender.Rectangle.X, sender.Rectangle.Y, 0x66ffffff);
+			g.DrawTexture(this.t_itembox, src_rect, 0f, 0f, 1f, 0f, sender.Rectangle.X, sender.Rectangle.Y, 0x66ffffff);
 			Texture i = ((ItemBox)sender).Item.Texture;
 			g.DrawTexture(i, 0f, 0f, 1f, 1f, 0f, sender.Rectangle.X, sender.Rectangle.Y, WHITE);
 		}
@@ -797,11 +797,11 @@ namespace Dalrilin {
 				// back to Update, which then waits for text, images, waits or player input before
 				// the next command.
 				while(true) {
-					Operation dct = (Operation)script_reader.ReadByte();
-					ushort dct_arg;
-					int dct_v1, dct_v2;
-					byte dct_b;
-					switch(dct) {
+					Operation op = (Operation)script_reader.ReadByte();
+					ushort id;
+					int x, y;
+					byte layer;
+					switch(op) {
 					case Operation.End:
 						state = State.End;
 						return;
@@ -841,17 +841,17 @@ namespace Dalrilin {
 						speakertext.Clear();
 						break;
 					case Operation.Setp:
-						dct_arg = script_reader.ReadUInt16();
-						dct_v1 = script_reader.ReadInt32();
-						dct_v2 = script_reader.ReadInt32();
-						dct_b = script_reader.ReadByte();
+						id = script_reader.ReadUInt16();
+						x = script_reader.ReadInt32();
+						y = script_reader.ReadInt32();
+						layer = script_reader.ReadByte();
 						// Operand order is image id, x, y, layer, effect; the layer must be below
 						// LAYER_COUNT and the image id must exist.
-						layers[dct_b].Display(images[dct_arg], dct_v1, dct_v2, (ImageBoxEffect)script_reader.ReadByte());
+						layers[layer].Display(images[id], x, y, (ImageBoxEffect)script_reader.ReadByte());
 						return;
 					case Operation.Clrp:
-						dct_b = script_reader.ReadByte();
-						layers[dct_b].Display(null, 0, 0, (ImageBoxEffect)script_reader.ReadByte());
+						layer = script_reader.ReadByte();
+						layers[layer].Display(null, 0, 0, (ImageBoxEffect)script_reader.ReadByte());
 						return;
 					case Operation.PlyM:
 						// The current track is stopped before another is opened, and the new one
@@ -893,13 +893,13 @@ namespace Dalrilin {
 						this.state = State.Search;
 						return;
 					case Operation.Geti:
-						dct_arg = script_reader.ReadUInt16();
-						if(items.ContainsKey(dct_arg)) {
+						id = script_reader.ReadUInt16();
+						if(items.ContainsKey(id)) {
 							// Places the item in the first disabled slot; with all 8 slots in use,
 							// or an unknown id, nothing is added.
 							for(int i = 0; i < itemlist.Length; ++i) {
 								if( !(this.itemlist[i].Enabled) ) {
-									this.itemlist[i].Item = items[dct_arg];
+									this.itemlist[i].Item = items[id];
 									this.itemlist[i].Enabled = true;
 									break;
 								}
@@ -910,20 +910,20 @@ namespace Dalrilin {
 						// Any selection is cleared first; only the first slot holding that id is
 						// disabled, and its Item reference stays set.
 						selected_item = null;
-						dct_arg = script_reader.ReadUInt16();
+						id = script_reader.ReadUInt16();
 						for(int i = 0; i < itemlist.Length; ++i) {
-							if(this.itemlist[i].Item != null && this.itemlist[i].Item.Id == dct_arg) {
+							if(this.itemlist[i].Item != null && this.itemlist[i].Item.Id == id) {
 								this.itemlist[i].Enabled = false;
 								break;
 							}
 						}
 						break;
 					case Operation.Ifio:
-						dct_arg = script_reader.ReadUInt16();
+						id = script_reader.ReadUInt16();
 						foreach(ItemBox ib in itemlist) {
 							// Only enabled slots count, so an item removed by Deli no longer
 							// satisfies this test.
-							if(ib.Enabled && ib.Item.Id == dct_arg) {
+							if(ib.Enabled && ib.Item.Id == id) {
 								script_reader.BaseStream.Seek(script_reader.ReadInt64(), SeekOrigin.Begin);
 								return;
 							}
@@ -933,91 +933,91 @@ namespace Dalrilin {
 						script_reader.ReadInt64();
 						break;
 					case Operation.Ifiu:
-						dct_arg = script_reader.ReadUInt16();
-						if(selected_item != null && selected_item.Id == dct_arg) {
+						id = script_reader.ReadUInt16();
+						if(selected_item != null && selected_item.Id == id) {
 							script_reader.BaseStream.Seek(script_reader.ReadInt64(), SeekOrigin.Begin);
 							return;
 						}
 						script_reader.ReadInt64();
 						break;
 					case Operation.Movv:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(script_reader.ReadUInt16());
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(script_reader.ReadUInt16());
 						break;
 					case Operation.Addv:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) + Game.GetVariable(script_reader.ReadUInt16());
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) + Game.GetVariable(script_reader.ReadUInt16());
 						break;
 					case Operation.Subv:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) - Game.GetVariable(script_reader.ReadUInt16());
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) - Game.GetVariable(script_reader.ReadUInt16());
 						break;
 					case Operation.Mulv:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) * Game.GetVariable(script_reader.ReadUInt16());
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) * Game.GetVariable(script_reader.ReadUInt16());
 						break;
 					case Operation.Divv:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) / Game.GetVariable(script_reader.ReadUInt16());
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) / Game.GetVariable(script_reader.ReadUInt16());
 						break;
 					case Operation.Modv:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) % Game.GetVariable(script_reader.ReadUInt16());
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) % Game.GetVariable(script_reader.ReadUInt16());
 						break;
 					case Operation.Movl:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = script_reader.ReadInt32();
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = script_reader.ReadInt32();
 						break;
 					case Operation.Addl:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) + script_reader.ReadInt32();
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) + script_reader.ReadInt32();
 						break;
 					case Operation.Subl:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) - script_reader.ReadInt32();
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) - script_reader.ReadInt32();
 						break;
 					case Operation.Mull:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) * script_reader.ReadInt32();
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) * script_reader.ReadInt32();
 						break;
 					case Operation.Divl:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) / script_reader.ReadInt32();
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) / script_reader.ReadInt32();
 						break;
 					case Operation.Modl:
-						dct_arg = script_reader.ReadUInt16();
-						Game.variables[dct_arg] = Game.GetVariable(dct_arg) % script_reader.ReadInt32();
+						id = script_reader.ReadUInt16();
+						Game.variables[id] = Game.GetVariable(id) % script_reader.ReadInt32();
 						break;
 					case Operation.Ifle:
-						dct_arg = script_reader.ReadUInt16();
+						id = script_reader.ReadUInt16();
 						// The literal is read inside the comparison and the target only
 						// afterwards, so the operand order is variable id, int32 literal, int64
 						// target.
-						if(Game.GetVariable(dct_arg) == script_reader.ReadInt32()) {
+						if(Game.GetVariable(id) == script_reader.ReadInt32()) {
 							script_reader.BaseStream.Seek(script_reader.ReadInt64(), SeekOrigin.Begin);
 							return;
 						}
 						script_reader.ReadInt64();
 						break;
 					case Operation.Ifln:
-						dct_arg = script_reader.ReadUInt16();
-						if(Game.GetVariable(dct_arg) != script_reader.ReadInt32()) {
+						id = script_reader.ReadUInt16();
+						if(Game.GetVariable(id) != script_reader.ReadInt32()) {
 							script_reader.BaseStream.Seek(script_reader.ReadInt64(), SeekOrigin.Begin);
 							return;
 						}
 						script_reader.ReadInt64();
 						break;
 					case Operation.Ifll:
-						dct_arg = script_reader.ReadUInt16();
-						if(Game.GetVariable(dct_arg) < script_reader.ReadInt32()) {
+						id = script_reader.ReadUInt16();
+						if(Game.GetVariable(id) < script_reader.ReadInt32()) {
 							script_reader.BaseStream.Seek(script_reader.ReadInt64(), SeekOrigin.Begin);
 							return;
 						}
 						script_reader.ReadInt64();
 						break;
 					case Operation.Iflg:
-						dct_arg = script_reader.ReadUInt16();
-						if(Game.GetVariable(dct_arg) > script_reader.ReadInt32()) {
+						id = script_reader.ReadUInt16();
+						if(Game.GetVariable(id) > script_reader.ReadInt32()) {
 							script_reader.BaseStream.Seek(script_reader.ReadInt64(), SeekOrigin.Begin);
 							return;
 						}
