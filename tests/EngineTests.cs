@@ -20,7 +20,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void E1_RunCallsInitOnceThenUpdatesUntilFalseAndClosesTheWindow() {
+        public void RunCallsInitOnceThenUpdatesUntilFalseAndClosesTheWindow() {
             using (LoopGame game = new LoopGame()) {
                 Assert.Equal(new Size(200, 100), game.Window.ClientSize);
                 game.Run();
@@ -32,7 +32,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void E2_ClearAndEveryDrawTextureOverload() {
+        public void ClearAndEveryDrawTextureOverload() {
             TestGame.Run(game => {
                 var g = game.G;
                 var t = game.Solid(4, 4, RED);
@@ -73,8 +73,8 @@ namespace Tests {
         }
 
         [Fact]
-        public void E3_TexturesFromFileStreamAndBlankArePaddedToPowersOfTwo() {
-            string path = Path.Combine(Path.GetTempPath(), "alrevik_e3.png");
+        public void TexturesFromFileStreamAndBlankArePaddedToPowersOfTwo() {
+            string path = Path.Combine(Path.GetTempPath(), "alrevik_texture.png");
             using (Bitmap b = new Bitmap(100, 50)) {
                 using (var gr = System.Drawing.Graphics.FromImage(b)) gr.Clear(Color.Lime);
                 b.Save(path, ImageFormat.Png);
@@ -127,7 +127,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void E4_RenderTargetTextureIsDrawnToAndThenDrawn() {
+        public void RenderTargetTextureIsDrawnToAndThenDrawn() {
             TestGame.Run(game => {
                 var g = game.G;
                 var target = new RenderTargetTexture(g, 16, 16);
@@ -157,7 +157,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void E5_TextInARectangleWrapsAndTextAtAPointIsDrawnThere() {
+        public void TextInARectangleWrapsAndTextAtAPointIsDrawnThere() {
             TestGame.Run(game => {
                 var g = game.G;
                 var font = new D3DXFont(g, "DejaVu Sans", 16);
@@ -177,7 +177,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void E6_RegionsLimitDrawingInsideAndReversedRegionsOutside() {
+        public void RegionsLimitDrawingInsideAndReversedRegionsOutside() {
             TestGame.Run(game => {
                 var g = game.G;
                 var t = game.Solid(320, 240, RED);
@@ -198,7 +198,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void E7_FullScreenAndBackResetTheDevice() {
+        public void FullScreenAndBackResetTheDevice() {
             TestGame.Run(game => {
                 Assert.True(game.Windowed);
                 Assert.Equal(new Rectangle(0, 0, 640, 480), game.ScreenRect);
@@ -221,7 +221,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void E8_KeyboardReadsTheKeysHeldOnTheWindow() {
+        public void KeyboardReadsTheKeysHeldOnTheWindow() {
             TestGame.Run(game => {
                 var keyboard = new ALREVIK.Keyboard(game.I, Guid.Empty);
                 TestGame.Raise(game.Window, "OnKeyDown", new KeyEventArgs(Keys.Space));
@@ -240,7 +240,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void E9_MouseReadsButtonsMovementAndPosition() {
+        public void MouseReadsButtonsMovementAndPosition() {
             TestGame.Run(game => {
                 var mouse = new ALREVIK.Mouse(game.I, Guid.Empty);
                 TestGame.Raise(game.Window, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 10, 10, 0));
@@ -260,7 +260,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void E10_SoundPlayerOpensPlaysAndStops() {
+        public void SoundPlayerOpensPlaysAndStops() {
             string path = Path.GetTempFileName();
             using (var player = new ALREVIK.SoundPlayer()) {
                 player.Play(true);
@@ -278,9 +278,9 @@ namespace Tests {
         }
 
         [Fact]
-        public void E11_WriteLogAppendsATimedLine() {
+        public void WriteLogAppendsATimedLine() {
             string old = Environment.CurrentDirectory;
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alrevik_e11")).FullName;
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alrevik_log")).FullName;
             File.Delete(Path.Combine(dir, "log.txt"));
             Environment.CurrentDirectory = dir;
             try {

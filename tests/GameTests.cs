@@ -21,7 +21,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G1_SplashFadesInAndOutThenSkyTitleAndButtonAndEscapeQuits() {
+        public void SplashFadesInAndOutThenSkyTitleAndButtonAndEscapeQuits() {
             var splash = new List<int>();
             using (var p = new Player()) {
                 Assert.Equal(new Size(800, 600), p.ScreenRect.Size);
@@ -36,7 +36,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G2_TheStartButtonRunsScriptBinAndSRunsTheChapterFile() {
+        public void TheStartButtonRunsScriptBinAndSRunsTheChapterFile() {
             using (var p = new Player()) {
                 p.Play(20,
                     () => p.In<StartScene>() && p.KeyDown(Keys.Space),
@@ -53,7 +53,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G3_TextIsRevealedShownWholeOnInputAndMovesOn() {
+        public void TextIsRevealedShownWholeOnInputAndMovesOn() {
             string script = new Script()
                 .Op(Op.Setn).S("NAME").Op(Op.Addt).S("TEXT TEXT TEXT").Set(1, 1)
                 .Op(Op.Addm).S("CYAN").Set(1, 2).Op(Op.Clrt).Op(Op.Clrn).Op(Op.Wait).B(1).Set(1, 3)
@@ -79,7 +79,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G4_PicturesShowOnLayersWithTheirEffects() {
+        public void PicturesShowOnLayersWithTheirEffects() {
             Color red = Color.FromArgb(255, 0, 0), blue = Color.FromArgb(0, 0, 255);
             string script = new Script(null, new[] { red, blue })
                 .Op(Op.Setp).U16(1).I32(100).I32(100).B(0).B((byte)ImageBoxEffect.None).Set(1, 1)
@@ -102,7 +102,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G5_MusicLoopsUntilStoppedAndSoundsPlay() {
+        public void MusicLoopsUntilStoppedAndSoundsPlay() {
             // 19 characters: were its length read as a command, it would be Clrp.
             string music = Path.GetTempFileName(), sound = "sound/effect001.mp3";
             Directory.CreateDirectory("sound");
@@ -126,7 +126,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G6_VariablesArithmeticAndBranches() {
+        public void VariablesArithmeticAndBranches() {
             var s = new Script().Set(10, 17).Set(11, 5)
                 .Op(Op.Movv).U16(12).U16(10).Op(Op.Addv).U16(12).U16(11).Op(Op.Mulv).U16(12).U16(11)
                 .Op(Op.Subv).U16(12).U16(11).Op(Op.Divv).U16(12).U16(11)
@@ -152,7 +152,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G7_ItemsAreTakenDroppedSelectedAndTested() {
+        public void ItemsAreTakenDroppedSelectedAndTested() {
             Color red = Color.FromArgb(255, 0, 0), green = Color.FromArgb(0, 255, 0);
             var s = new Script(new[] { red, green }, null, Script.Map("back", null, null))
                 .Op(Op.Geti).U16(1).Op(Op.Geti).U16(2).Op(Op.Deli).U16(2)
@@ -179,7 +179,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G8_SearchMapRegionsButtonsAndKeysGoOnAtTheirTargets() {
+        public void SearchMapRegionsButtonsAndKeysGoOnAtTheirTargets() {
             var alphas = new HashSet<int>();
             var s = new Script(null, null, Script.Map("back", "left", null, Region(100, 100, "region1"), Region(300, 300, "region2", 5)))
                 .Label("map").Op(Op.Map).U16(1)
@@ -202,7 +202,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G9_DialogsTakeTypedAnswersAndJumpOnlyWhenRight() {
+        public void DialogsTakeTypedAnswersAndJumpOnlyWhenRight() {
             var s = new Script()
                 .Op(Op.DlgA).B(3).S("Q1").S("ABC").Target("1").Set(20, 1).Op(Op.End)
                 .Label("1").Op(Op.DlgN).B(2).S("Q2").S("42").Target("2").Set(21, 1)
@@ -222,7 +222,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G10_AGameQuitAfterAMarkContinuesFromItWithL() {
+        public void AGameQuitAfterAMarkContinuesFromItWithL() {
             Color red = Color.FromArgb(255, 0, 0), green = Color.FromArgb(0, 255, 0), blue = Color.FromArgb(0, 0, 255);
             string save = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "savedata.bin");
             File.Delete(save);
@@ -260,7 +260,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G11_CreditsScrollFasterWithSpaceFadeAndReturnToTheTitle() {
+        public void CreditsScrollFasterWithSpaceFadeAndReturnToTheTitle() {
             string script = new Script().Set(1, 1).Op(Op.End).Save();
             using (var p = new Player(script)) {
                 p.Play(40,
@@ -279,7 +279,7 @@ namespace Tests {
         }
 
         [Fact]
-        public void G12_EscapeInTheMainSceneQuits() {
+        public void EscapeInTheMainSceneQuits() {
             using (var p = new Player(new Script().Op(Op.Addt).S("A").Op(Op.End).Save())) {
                 p.Play(20, p.NewGame, () => p.In<MainScene>() && p.Press(Keys.Escape));
                 Assert.IsType<MainScene>(p.Scene);
