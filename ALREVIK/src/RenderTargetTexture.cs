@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 
-using DX = Microsoft.DirectX;
 using Direct3D = Microsoft.DirectX.Direct3D;
 
 namespace ALREVIK

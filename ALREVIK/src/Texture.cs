@@ -30,13 +30,11 @@ namespace ALREVIK {
         internal void Draw(Device device, Sprite sprite, Rectangle srcRect, float centerX, float centerY, float scalingX, float scalingY, float rotation, float x, float y, int color) {
             srcRect.Intersect(Rect);
             if (srcRect.IsEmpty) return;
-            Microsoft.DirectX.Matrix matrix;
             Vector2 v = new Vector2(centerX, centerY);
             // Scale and rotation are about (centerX, centerY), and the translation moves that
             // point to (x, y). For example, centerX 16 with x 100 puts source pixel 16 at screen x
             // 100.
-            matrix = Microsoft.DirectX.Matrix.Transformation2D(v, 0, new Vector2(scalingX, scalingY), v, rotation, new Vector2(x - centerX, y - centerY));
-            sprite.Transform = matrix;
+            sprite.Transform = Microsoft.DirectX.Matrix.Transformation2D(v, 0, new Vector2(scalingX, scalingY), v, rotation, new Vector2(x - centerX, y - centerY));
             Vector3 empty = Vector3.Empty;
             try {
                 // Position and center are zero because the matrix already places the sprite. Any

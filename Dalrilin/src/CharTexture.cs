@@ -11,7 +11,7 @@ namespace Dalrilin {
 	public class CharTexture : ManagedTexture {
 		private GlyphMetrics metrics;
 
-		private CharTexture() : base((Graphics)null, 0, 0) {}
+		private CharTexture() : base(null, 0, 0) {}
 
 		private CharTexture(Graphics g, int width, int height) : base(g, width, height) {}
 

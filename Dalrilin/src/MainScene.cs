@@ -1171,7 +1171,7 @@ namespace Dalrilin {
 					// digits subtract 22 so '0' (48) lands on 26 and '9' (57) on 35, matching the
 					// order t_chars was filled in Load.
 					if(d >= 'A' && d <= 'Z')
-						d -= (int)'A';
+						d -= 'A';
 					else if(d >= '0' && d <= '9')
 						d -= 22;
 					g.DrawTexture(this.t_chars[d], left, top);

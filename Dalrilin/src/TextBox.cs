@@ -129,10 +129,9 @@ namespace Dalrilin {
 
                 PointF pos = new PointF(this.text_area.Left, this.text_area.Top);
                 this.line_count = 1;
-                int i = 0;
                 // Layout is redone from the top on every frame, so line_count only holds the lines
                 // reached by the revealed text.
-                for (i = 0; i < this.count_f; i++) {
+                for (int i = 0; i < this.count_f; i++) {
                     // A negative max_line_count means no limit. The check runs at the start of the
                     // next character, so a line break past the limit stops before anything on the
                     // new line is drawn.
