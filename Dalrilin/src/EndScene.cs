@@ -152,10 +152,10 @@ namespace Dalrilin {
 			if(i < 0) i = 0;
 			while(i < list.Count) {
 				float v = i * LINE_HEIGHT - scroll;
-				if(v > 600f) break;
+				if(v > Dalrilin.RECT.Height) break;
 				CharTexture t = list[i++];
 				// Centres each line across an 800-pixel width.
-				float u = (800 - t.Width) / 2;
+				float u = (Dalrilin.RECT.Width - t.Width) / 2;
 				// alpha goes into the top byte over white, so alpha 127 gives 0x7FFFFFFF.
 				g.DrawTexture(t, u, v, alpha << 24 | 0xffffff);
 			}

@@ -58,7 +58,7 @@ namespace Dalrilin {
 		/// <summary>
 		/// 背景、キャラクター等の画像要素を取得します。
 		/// </summary>
-		private ImageBox[] layers = new ImageBox[16];
+		private ImageBox[] layers = new ImageBox[LAYER_COUNT];
 
 		/// <summary>
 		/// メインテキストボックスを取得します。
@@ -66,7 +66,7 @@ namespace Dalrilin {
 		private TextBox maintext;
 		private TextBox speakertext;
 
-		private ItemBox[] itemlist = new ItemBox[8];
+		private ItemBox[] itemlist = new ItemBox[ITEM_COUNT];
 		/// <summary>
 		/// 選択アイテムを取得／設定します。
 		/// </summary>
@@ -815,9 +815,9 @@ namespace Dalrilin {
 					case Operation.Call:
 						break;
 					case Operation.Wait:
-						// The operand is multiplied by 30 to match FPS, and Update decrements once
-						// per call, so an operand of 2 holds the script for 60 updates.
-						wait_count = script_reader.ReadByte() * 30;
+						// The operand is multiplied by FPS, and Update decrements once per call, so
+						// an operand of 2 holds the script for 60 updates.
+						wait_count = script_reader.ReadByte() * FPS;
 						return;
 					case Operation.Addt:
 						maintext.BrushColor = WHITE;

@@ -49,7 +49,7 @@ namespace Dalrilin {
 				this.background = new ImageBox(Dalrilin.RECT) { Speed = 0.02f };
 				// Centred on 800x600. If the splash keeps its 608x232 size, it is placed at 96,
 				// 184.
-				this.background.Display(t_splash, (800 - t_splash.Texture.Width) / 2, (600 - t_splash.Texture.Height) / 2, ImageBoxEffect.Fade);
+				this.background.Display(t_splash, (Dalrilin.RECT.Width - t_splash.Texture.Width) / 2, (Dalrilin.RECT.Height - t_splash.Texture.Height) / 2, ImageBoxEffect.Fade);
 				cem.Add(this.background);
 				this.title = new ImageBox(new Rectangle(TITLE_LEFT, TITLE_TOP, 450, 60)) { Speed = 0 };
 				cem.Add(this.title);
